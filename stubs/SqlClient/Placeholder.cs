@@ -1,0 +1,2 @@
+namespace Microsoft.Data.SqlClient;
+public class SqlConnection {}
