@@ -265,7 +265,7 @@ public sealed class AdminForm : Form
                 UseWaitCursor = true;
                 // Diagnostics use the current unsaved field values without writing them to disk.
                 ApplyAllToOptions(persist: false);
-                var file = await DiagnosticsPackager.UploadAsync(_options, triggeredBy: "admin-manual");
+                var file = await DiagnosticsPackager.UploadAsync(_options, reason: "admin-manual");
                 MessageBox.Show(this, file == null ? "Nie wysłano (brak FTP / throttle)." : $"Wysłano:\n{file}", "Diag FTP",
                     MessageBoxButtons.OK, file == null ? MessageBoxIcon.Warning : MessageBoxIcon.Information);
             }

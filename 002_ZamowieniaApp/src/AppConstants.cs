@@ -58,7 +58,7 @@ public static class AppConstants
         kind ??= "extend";
         if (license is not { Ok: true } && license is not { Expired: true })
             kind = "new";
-        else if (license.Expired || license.Mode is LicenseMode.Trial or LicenseMode.Full)
+        else if (license.Expired || license.Mode is LicenseMode.Trial or LicenseMode.Subscription)
             kind = "extend";
 
         months ??= 12;

@@ -67,7 +67,7 @@ public sealed class AnalizaOptions
     public decimal ResolveStanDocelowy() => StanDocelowy ?? ProgStanu;
     public int DniSprzedazy { get; set; } = 90;
     public decimal MiesiaceZapasu { get; set; } = 4;
-    public StockMetric MetrykaStanu { get; set; } = StockMetric.Wydajny;
+    public StockMetric MetrykaStanu { get; set; } = StockMetric.StanWolny;
     public List<string> Magazyny { get; set; } = new() { "TOWAR" };
     public string MagazynZd { get; set; } = "TOWAR";
     public List<int> TypyDokumentowSprzedazy { get; set; } = new() { 8, 3, 0 };

@@ -126,7 +126,7 @@ WHERE class = 0 AND name = N'inspdm'",
         // Bracket escapes the name as an identifier; the quotes are then doubled because the
         // bracketed name is embedded inside an N'...' string literal. A name like a'b]c becomes
         // [a''b]]c].
-        var b = Bracket(db).Replace("'", "''", StringComparison.Ordinal);
+        var b = Bracket(db).Replace("'", "''");
         await using var cmd = new SqlCommand(
             $@"SELECT CASE
   WHEN OBJECT_ID(N'{b}.dbo.sl_Magazyn', N'U') IS NOT NULL
@@ -159,5 +159,5 @@ WHERE class = 0 AND name = N'inspdm'",
     }
 
     private static string Bracket(string name) =>
-        "[" + name.Replace("]", "]]", StringComparison.Ordinal) + "]";
+        "[" + name.Replace("]", "]]") + "]";
 }

@@ -174,7 +174,7 @@ public sealed class MainForm : Form
             MultiSelect = false,
             SelectionMode = DataGridViewSelectionMode.FullRowSelect
         };
-        AppUi.StyleGrid(_grid, editable: true);
+        AppUi.StyleGrid(_grid);
         _grid.Columns.Add(new DataGridViewCheckBoxColumn
         {
             HeaderText = "ZD",

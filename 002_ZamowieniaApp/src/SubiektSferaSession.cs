@@ -41,11 +41,11 @@ public sealed class SubiektSferaSession : IDisposable
         if (_subiekt is not null)
             return _subiekt;
 
-        Type? subiektType = Type.GetTypeFromProgID("InsERT.GT");
-        if (subiektType is null)
-            throw new InvalidOperationException("Brak COM InsERT.GT — zainstaluj Subiekt GT i Sferę.");
+        object? created;
+        try { created = Microsoft.VisualBasic.Interaction.CreateObject("InsERT.GT"); }
+        catch (Exception ex) { throw new InvalidOperationException("Brak COM InsERT.GT — zainstaluj Subiekt GT i Sferę.", ex); }
 
-        dynamic subiekt = Activator.CreateInstance(subiektType)
+        dynamic subiekt = created
             ?? throw new InvalidOperationException("Nie udało się utworzyć obiektu InsERT.GT.");
 
         subiekt.Produkt = 1;
@@ -110,10 +110,9 @@ public sealed class SubiektSferaSession : IDisposable
         // Empty or null input returns an empty string and skips COM entirely.
         if (string.IsNullOrEmpty(plain))
             return string.Empty;
-        Type? dodatki = Type.GetTypeFromProgID("InsERT.Dodatki");
-        if (dodatki is null)
-            throw new InvalidOperationException("Brak COM InsERT.Dodatki.");
-        dynamic o = Activator.CreateInstance(dodatki)!;
+        dynamic o;
+        try { o = Microsoft.VisualBasic.Interaction.CreateObject("InsERT.Dodatki"); }
+        catch (Exception ex) { throw new InvalidOperationException("Brak COM InsERT.Dodatki.", ex); }
         try
         {
             return (string)o.Szyfruj(plain);
