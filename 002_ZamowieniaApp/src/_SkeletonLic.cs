@@ -42,6 +42,3 @@ public static class SubiektXmlReader
     public static string? FindFile() => null;
     public static SubiektXmlConfig Read(string path) => throw new NotImplementedException();
 }
-public sealed class HelpForm : Form { public HelpForm(HelpModule module) { } }
-public sealed class SalesInformatorForm : Form { public SalesInformatorForm(MonthlySalesInfo data, string horyzontOpis) { } }
-public sealed class ProductUnitsForm : Form { public ProductUnitsForm(SubiektOptions subiekt, ProductUnitsEditModel model) { } }
