@@ -1,2 +1,0 @@
-namespace Microsoft.Data.SqlClient;
-public class SqlConnection {}
