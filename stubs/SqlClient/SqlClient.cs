@@ -3,10 +3,7 @@
 // for the SQL Server instance and each SQL Server database is a schema there (setup-db.sh, *.sql).
 using System.Data.Common;
 using System.Globalization;
-using System.Runtime.CompilerServices;
 using Npgsql;
-
-[assembly: InternalsVisibleTo("Zamowienia.Tests")]
 
 namespace Microsoft.Data.SqlClient;
 

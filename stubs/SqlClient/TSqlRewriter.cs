@@ -1,10 +1,11 @@
 // Part of the Microsoft.Data.SqlClient stand-in: turns the program's T-SQL into PostgreSQL, outside
-// string literals, one rule after another in the order listed in shared/stand-ins.md.
+// string literals, one rule after another in the order listed in shared/stand-ins.md. Public so that
+// tests can reach it (InternalsVisibleTo would clash with the Polyfill source package of both sides).
 using System.Text.RegularExpressions;
 
 namespace Microsoft.Data.SqlClient;
 
-internal static class TSqlRewriter
+public static class TSqlRewriter
 {
     private const RegexOptions O = RegexOptions.IgnoreCase | RegexOptions.CultureInvariant;
 
