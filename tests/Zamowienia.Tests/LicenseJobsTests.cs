@@ -12,13 +12,19 @@ namespace Zamowienia.Tests;
 /// Points AppConstants.ConfigDir at a temporary folder: under Mono LocalApplicationData follows
 /// XDG_DATA_HOME, so config.json, install.log and events.jsonl stay out of the user's folder.
 /// </summary>
-public sealed class LicenseJobsFixture
+public sealed class LicenseJobsFixture : IDisposable
 {
+    readonly string _dir = Path.Combine(Path.GetTempPath(), "zam-tests-" + Guid.NewGuid().ToString("N"));
+
     public LicenseJobsFixture()
     {
-        var dir = Path.Combine(Path.GetTempPath(), "zam-tests-" + Guid.NewGuid().ToString("N"));
-        Directory.CreateDirectory(dir);
-        Environment.SetEnvironmentVariable("XDG_DATA_HOME", dir);
+        Directory.CreateDirectory(_dir);
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", _dir);
+    }
+
+    public void Dispose()
+    {
+        try { Directory.Delete(_dir, true); } catch { }
     }
 }
 
