@@ -169,9 +169,6 @@ public static class LicenseService
                 if (!resp.IsSuccessStatusCode)
                     throw new InvalidOperationException($"HTTP {(int)resp.StatusCode}");
                 var body = (await resp.Content.ReadAsStringAsync()).Trim();
-                // Tylko zaszyfrowany plik: jawny JSON mógłby napisać każdy.
-                if (body.StartsWith("{"))
-                    throw new InvalidOperationException("plik nie jest zaszyfrowany");
                 var entry = LicenseCrypto.Find(LicenseCrypto.DecryptRegistry(body, AppConstants.MasterPassword), lic.ProgramName, company.Nip);
                 if (entry is null)
                     reasons.Add($"plik licencji nie ma wpisu dla NIP {Or(company.Nip)}");
