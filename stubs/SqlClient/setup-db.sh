@@ -7,6 +7,8 @@
 # database named by $1 (default DEMO) as a schema owned by the SQL login (company.sql). Idempotent.
 set -eu
 here=$(cd "$(dirname "$0")" && pwd)
+# One run at a time: parallel runs (test classes) clash on the shared catalog ("tuple concurrently updated").
+exec 9<"$here/setup-db.sh"; flock 9
 db=${1:-DEMO}
 user=${ZAM_SQL_USER:-sa}
 pass=${ZAM_SQL_PASSWORD:-Haslo123!}
@@ -14,7 +16,7 @@ osuser=${ZAM_OS_USER:-$(id -un)}
 cluster=${ZAM_PG_CLUSTER:-15 main}
 
 pg_lsclusters -h | awk -v c="$cluster" '$1" "$2 == c && $4 == "online" {f=1} END {exit !f}' \
-  || pg_ctlcluster $cluster start
+  || pg_ctlcluster $cluster start 9<&-
 if [ "$(id -u)" = 0 ]; then psql() { runuser -u postgres -- psql "$@"; }; fi
 export PGOPTIONS="-c client_min_messages=warning"
 q() { psql -X -q -v ON_ERROR_STOP=1 "$@"; }
