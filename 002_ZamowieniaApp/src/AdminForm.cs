@@ -256,7 +256,7 @@ public sealed class AdminForm : Form
         AppUi.StyleButton(btnCheck);
         btnCheck.Click += async (_, _) => await CheckLicenseUiAsync();
         pL.Controls.Add(btnCheck);
-        var btnDiag = new Button { Text = "Wyślij diag na FTP", Location = new System.Drawing.Point(290, ly), Size = new System.Drawing.Size(180, 30) };
+        var btnDiag = new Button { Text = "Wyślij diag na FTP", Location = new System.Drawing.Point(FieldX, ly + 40), Size = new System.Drawing.Size(180, 30) };
         AppUi.StyleButton(btnDiag);
         btnDiag.Click += async (_, _) =>
         {
@@ -279,7 +279,7 @@ public sealed class AdminForm : Form
             }
         };
         pL.Controls.Add(btnDiag);
-        ly += 40;
+        ly += 80;
         _licStatus = AddHint(pL, ref ly, "Status: (jeszcze nie sprawdzano)");
 
         // Connection and licence tabs belong to the database scope and analysis to the trade

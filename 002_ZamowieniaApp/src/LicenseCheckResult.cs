@@ -22,6 +22,10 @@ public sealed class LicenseCheckResult
         {
             license = $"licencja WYGASŁA {Expires:yyyy-MM-dd}";
         }
+        else if (!Ok)
+        {
+            license = "licencja NIEPOTWIERDZONA: " + Message.Split('\n')[0];
+        }
         else if (Mode is LicenseMode.Trial)
         {
             license = Expires is null

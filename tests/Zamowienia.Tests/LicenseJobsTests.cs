@@ -259,7 +259,8 @@ public class LicenseJobsTests : IClassFixture<LicenseJobsFixture>
         Assert.EndsWith("licencja testowa do 2027-01-31 (max 3 poz./ZD)", Bar(LicenseMode.Trial, new DateTime(2027, 1, 31)));
         Assert.EndsWith("licencja bezterminowa", Bar(LicenseMode.OneTime, new DateTime(2027, 1, 31)));
         Assert.EndsWith("licencja bezterminowa", Bar(LicenseMode.Subscription, null));
-        Assert.Equal("Podmiot: —  ·  licencja bezterminowa", new LicenseCheckResult().FormatStatusBar());
+        Assert.Equal("Podmiot: —  ·  licencja NIEPOTWIERDZONA: API niedostępne",
+            new LicenseCheckResult { Message = "API niedostępne\n• szczegóły" }.FormatStatusBar());
     }
 
     // ---- helpers ----
