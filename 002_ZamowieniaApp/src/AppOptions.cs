@@ -196,6 +196,7 @@ public static class AppUi
         grid.ColumnHeadersDefaultCellStyle = new DataGridViewCellStyle
         {
             BackColor = HeaderBack,
+            ForeColor = SystemColors.ControlText,
             Font = UiFontBold,
             Padding = new Padding(4),
             SelectionBackColor = HeaderBack,
@@ -204,6 +205,8 @@ public static class AppUi
         grid.DefaultCellStyle = new DataGridViewCellStyle
         {
             Font = UiFont,
+            BackColor = SystemColors.Window,
+            ForeColor = SystemColors.ControlText,
             SelectionBackColor = SelectionBack,
             SelectionForeColor = Color.Black
         };

@@ -56,9 +56,6 @@ public sealed class ProductUnitsForm : Form
             SelectionMode = DataGridViewSelectionMode.FullRowSelect
         };
         AppUi.StyleGrid(_grid);
-        // StyleGrid leaves the text colours unset; .NET fills them in, Mono draws nothing.
-        _grid.DefaultCellStyle.ForeColor = _grid.ColumnHeadersDefaultCellStyle.ForeColor = SystemColors.ControlText;
-        _grid.DefaultCellStyle.BackColor = SystemColors.Window;
         _grid.ColumnHeadersHeightSizeMode = DataGridViewColumnHeadersHeightSizeMode.AutoSize;
         _grid.Columns.Add(new DataGridViewTextBoxColumn { HeaderText = "Symbol", FillWeight = 50 });
         _grid.Columns.Add(new DataGridViewTextBoxColumn
