@@ -220,7 +220,7 @@ public static class LicenseService
         return new LicenseCheckResult
         {
             Ok = false, Company = company, Expired = expiredEntry is not null, Expires = expiredEntry?.Expires, Mode = expiredEntry?.Mode,
-            Message = "Nie potwierdzono licencji.\n" + string.Join("\n", reasons.Select(r => "• " + r)),
+            Message = $"Nie potwierdzono licencji ({reasons[0]}).\n" + string.Join("\n", reasons.Skip(1).Select(r => "• " + r)),
         };
     }
 
