@@ -271,12 +271,6 @@ public class LicenseJobsTests : IClassFixture<LicenseJobsFixture>
         return r.ReadToEnd();
     }
 
-    static string RepoFile(string relative)
-    {
-        for (var d = new DirectoryInfo(AppContext.BaseDirectory); d is not null; d = d.Parent)
-            if (File.Exists(Path.Combine(d.FullName, relative))) return Path.Combine(d.FullName, relative);
-        throw new FileNotFoundException(relative);
-    }
 
     /// <summary>stubs/ftp/ftp-server.py on loopback (port 0 = a free one) in a temporary folder.</summary>
     sealed class FtpStandIn : IDisposable
@@ -290,7 +284,7 @@ public class LicenseJobsTests : IClassFixture<LicenseJobsFixture>
         public FtpStandIn(int port, params string[] users)
         {
             Root = Path.Combine(Path.GetTempPath(), "zam-ftp-" + Guid.NewGuid().ToString("N"));
-            var args = $"\"{RepoFile("stubs/ftp/ftp-server.py")}\" --root \"{Root}\" --port {port}"
+            var args = $"\"{Path.Combine(TestDb.RepoRoot, "stubs", "ftp", "ftp-server.py")}\" --root \"{Root}\" --port {port}"
                        + string.Concat(users.Select(u => $" --user \"{u}\""));
             _process = Process.Start(new ProcessStartInfo("/usr/bin/python3", args)
             { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true })!;
@@ -354,36 +348,17 @@ public class LicenseJobsTests : IClassFixture<LicenseJobsFixture>
     static class Db
     {
         public const string Name = "LICTEST";
-        static readonly Lazy<Task> Setup = new(() => Task.Run(() =>
-        {
-            using var p = Process.Start(new ProcessStartInfo("/bin/sh", $"\"{RepoFile("stubs/SqlClient/setup-db.sh")}\" {Name}")
-            { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true })!;
-            var err = p.StandardError.ReadToEndAsync();
-            p.StandardOutput.ReadToEnd();
-            p.WaitForExit();
-            if (p.ExitCode != 0) throw new InvalidOperationException("setup-db.sh: " + err.Result);
-        }));
+        static readonly Lazy<SubiektOptions> Setup = new(() => TestDb.Create(Name));
 
-        public static async Task<SubiektOptions> CompanyAsync(string? licNip, string? adrNip, string name)
+        public static Task<SubiektOptions> CompanyAsync(string? licNip, string? adrNip, string name)
         {
-            await Setup.Value;
-            var s = new SubiektOptions { SqlServer = "127.0.0.1", Database = Name, SqlUser = "sa", SqlPassword = "Haslo123!" };
-            await using var conn = new SqlConnection(s.ResolveConnectionString());
-            await conn.OpenAsync();
-            foreach (var sql in new[]
-            {
-                "DELETE FROM pd_Podmiot", "DELETE FROM adr__Ewid",
-                "INSERT INTO pd_Podmiot (pd_LicNIP) VALUES (@lic)",
-                "INSERT INTO adr__Ewid (adr_IdObiektu, adr_TypAdresu, adr_Nazwa, adr_NIP) VALUES (1, 1, N'Adres główny', N'555-555-55-55')",
-                "INSERT INTO adr__Ewid (adr_IdObiektu, adr_TypAdresu, adr_Nazwa, adr_NIP) VALUES (1, 8, @name, @nip)",
-            })
-            {
-                await using var cmd = new SqlCommand(sql, conn);
-                foreach (var (n, v) in new[] { ("@lic", licNip), ("@name", name), ("@nip", adrNip) })
-                    if (sql.Contains(n)) cmd.Parameters.AddWithValue(n, (object?)v ?? DBNull.Value);
-                await cmd.ExecuteNonQueryAsync();
-            }
-            return s;
+            var s = Setup.Value;
+            TestDb.Exec(s, "DELETE FROM pd_Podmiot");
+            TestDb.Exec(s, "DELETE FROM adr__Ewid");
+            TestDb.Exec(s, "INSERT INTO pd_Podmiot (pd_LicNIP) VALUES (@p0)", licNip);
+            TestDb.Exec(s, "INSERT INTO adr__Ewid (adr_IdObiektu, adr_TypAdresu, adr_Nazwa, adr_NIP) VALUES (1, 1, @p0, @p1)", "Adres główny", "555-555-55-55");
+            TestDb.Exec(s, "INSERT INTO adr__Ewid (adr_IdObiektu, adr_TypAdresu, adr_Nazwa, adr_NIP) VALUES (1, 8, @p0, @p1)", name, adrNip);
+            return Task.FromResult(s);
         }
     }
 }

@@ -1,4 +1,3 @@
-using System.Diagnostics;
 using Microsoft.Data.SqlClient;
 using Zamowienia.App;
 
@@ -85,23 +84,16 @@ public class SferaJobsTests : IClassFixture<SferaJobsTests.Db>
     {
         const string Name = "SFERATEST";
 
+        readonly SubiektOptions _base = TestDb.Create(Name);
+
         public Db()
         {
-            var script = RepoFile("stubs/SqlClient/setup-db.sh");
-            using (var p = Process.Start(new ProcessStartInfo("/bin/sh", $"\"{script}\" {Name}")
-                   { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true })!)
-            {
-                var err = p.StandardError.ReadToEndAsync();
-                p.StandardOutput.ReadToEnd();
-                p.WaitForExit();
-                if (p.ExitCode != 0) throw new InvalidOperationException("setup-db.sh: " + err.Result);
-            }
-            Exec(Name, "INSERT INTO sl_Magazyn (mag_Id, mag_Symbol, mag_Status) VALUES (@p0, @p1, @p0)", 1, "TOWAR");
-            Exec(Name, "INSERT INTO pa_Uzytkownik (uz_Id, uz_Identyfikator, uz_Haslo) VALUES (@p0, @p1, @p2)", 1, "Szef", "tajne");
+            TestDb.Exec(_base, "INSERT INTO sl_Magazyn (mag_Id, mag_Symbol, mag_Status) VALUES (@p0, @p1, @p0)", 1, "TOWAR");
+            TestDb.Exec(_base, "INSERT INTO pa_Uzytkownik (uz_Id, uz_Identyfikator, uz_Haslo) VALUES (@p0, @p1, @p2)", 1, "Szef", "tajne");
             foreach (var (id, jm) in new[] { (101, "szt."), (102, "szt."), (103, "szt."), (104, "szt."), (105, "kg"), (106, "szt.") })
-                Exec(Name, "INSERT INTO tw__Towar (tw_Id, tw_Symbol, tw_Nazwa, tw_JednMiary) VALUES (@p0, @p1, @p1, @p2)", id, "T" + id, jm);
+                TestDb.Exec(_base, "INSERT INTO tw__Towar (tw_Id, tw_Symbol, tw_Nazwa, tw_JednMiary) VALUES (@p0, @p1, @p1, @p2)", id, "T" + id, jm);
             foreach (var (id, jm, f) in new[] { (101, "karton", 12), (102, "karton", 12), (103, "karton", 12), (106, "zgrzewka", 6), (106, "paleta", 480) })
-                Exec(Name, "INSERT INTO tw_JednMiary (jm_IdTowar, jm_IdJednMiary, jm_Przelicznik) VALUES (@p0, @p1, @p2)", id, jm, f);
+                TestDb.Exec(_base, "INSERT INTO tw_JednMiary (jm_IdTowar, jm_IdJednMiary, jm_Przelicznik) VALUES (@p0, @p1, @p2)", id, jm, f);
         }
 
         public SubiektOptions Options(string operatorPassword = "tajne") => new()
@@ -110,44 +102,21 @@ public class SferaJobsTests : IClassFixture<SferaJobsTests.Db>
             Operator = "Szef", OperatorPassword = operatorPassword
         };
 
-        SqlConnection Open(string db)
-        {
-            var c = new SqlConnection(new SubiektOptions { SqlServer = "127.0.0.1", Database = db, SqlUser = "sa", SqlPassword = "Haslo123!" }.ResolveConnectionString());
-            c.Open();
-            return c;
-        }
-
-        SqlCommand Cmd(SqlConnection c, string sql, object[] args)
-        {
-            var cmd = new SqlCommand(sql, c);
-            for (var i = 0; i < args.Length; i++) cmd.Parameters.AddWithValue("@p" + i, args[i]);
-            return cmd;
-        }
-
-        void Exec(string db, string sql, params object[] args)
-        {
-            using var c = Open(db);
-            Cmd(c, sql, args).ExecuteNonQuery();
-        }
-
         /// <summary>Each row as its columns joined by "|".</summary>
         public List<string> Rows(int columns, string sql, params object[] args)
         {
-            using var c = Open(Name);
-            using var r = Cmd(c, sql, args).ExecuteReader();
+            using var c = new SqlConnection(_base.ResolveConnectionString());
+            c.Open();
+            using var cmd = new SqlCommand(sql, c);
+            for (var i = 0; i < args.Length; i++) cmd.Parameters.AddWithValue("@p" + i, args[i]);
+            using var r = cmd.ExecuteReader();
             var rows = new List<string>();
             while (r.Read())
                 rows.Add(string.Join("|", Enumerable.Range(0, columns).Select(i => r.IsDBNull(i) ? "" : r.GetString(i))));
             return rows;
         }
 
-        public void Dispose() => Exec("master", $"DROP SCHEMA \"{Name}\" CASCADE");
-
-        static string RepoFile(string relative)
-        {
-            for (var d = new DirectoryInfo(AppContext.BaseDirectory); d is not null; d = d.Parent)
-                if (File.Exists(Path.Combine(d.FullName, relative))) return Path.Combine(d.FullName, relative);
-            throw new FileNotFoundException(relative);
-        }
+        public void Dispose() => TestDb.Exec(new SubiektOptions { SqlServer = "127.0.0.1", Database = "master", SqlUser = "sa", SqlPassword = "Haslo123!" },
+            $"DROP SCHEMA \"{Name}\" CASCADE");
     }
 }
