@@ -297,8 +297,8 @@ CREATE CLUSTERED INDEX CX_Kand ON #Kand (tw_Id);");
             // Converts the window total to a per-30-day rate. Example: 730 sold over 365 days is
             // 60 per month. Zero or negative totals give 0, and `nDni` is at least 1, so this
             // never divides by zero.
-            var sredniaMies = iloscSprzedana <= 0 ? 0m : iloscSprzedana / nDni * 30m;
-            var srednieZk = iloscZk <= 0 ? 0m : iloscZk / nDni * 30m;
+            var sredniaMies = iloscSprzedana <= 0 ? 0m : iloscSprzedana * 30m / nDni;
+            var srednieZk = iloscZk <= 0 ? 0m : iloscZk * 30m / nDni;
             var bazaProg = Math.Max(sredniaMies, srednieZk);
             var sprzHoryzont = Math.Max(iloscHoryzont, iloscZkHoryzont);
             var iloscOkno = Math.Max(iloscSprzedana, iloscZk);

@@ -18,13 +18,13 @@ public sealed class AnalysisDb
         X(@"INSERT INTO tw__Towar (tw_Id, tw_Symbol, tw_Nazwa, tw_JednMiary, tw_StanMin, tw_Zablokowany) VALUES
             (1, 'A1', 'Produkt A', 'szt.', 0, 0), (2, 'B2', 'Produkt B', 'szt.', 50, 0),
             (3, 'C3', 'Zablokowany', 'szt.', 10, 1), (4, 'D4', 'Pełny stan', 'szt.', 0, 0),
-            (5, 'E5', 'Bez dostawcy', 'szt.', 5, 0)");
-        X("INSERT INTO tw_Stan VALUES (1, 1, 5, 0), (2, 1, 10, 0), (2, 2, 100, 0), (4, 1, 100, 0)");
+            (5, 'E5', 'Bez dostawcy', 'szt.', 5, 0), (6, 'F6', 'Mąka', 'kg', 0, 0)");
+        X("INSERT INTO tw_Stan VALUES (1, 1, 5, 0), (2, 1, 10, 0), (2, 2, 100, 0), (4, 1, 100, 0), (6, 1, 2, 0)");
         X("INSERT INTO tw_JednMiary VALUES (1, 'opak.', 12)");
         // id, type, status, days ago, supplier, lines (product, sign, quantity)
         Doc(10, 1, 0, 60, 101, (1, 1, 24), (2, 1, 10));
         Doc(11, 1, 0, 30, 100, (1, 1, 12));
-        Doc(20, 2, 0, 10, null, (1, 1, 100), (4, 1, 30));
+        Doc(20, 2, 0, 10, null, (1, 1, 100), (4, 1, 30), (6, 1, 24));
         Doc(21, 2, 0, 5, null, (1, -1, 10));
         Doc(22, 2, 2, 3, null, (1, 1, 1000));
         Doc(23, 2, 0, 200, null, (1, 1, 500));
@@ -61,7 +61,7 @@ public class AnalysisJobsTests : IClassFixture<AnalysisDb>
     {
         var items = (await Run(AnalysisDb.Options())).Items.ToDictionary(i => i.Symbol);
 
-        Assert.Equal(new[] { "A1", "B2", "E5" }, items.Keys.OrderBy(k => k));
+        Assert.Equal(new[] { "A1", "B2", "E5", "F6" }, items.Keys.OrderBy(k => k));
         // A1: 90 sold (100 − 10 correction) in 90 days = 30/month; stock 5, ZD after the last FZ 6
         // → 19, rounded up to the box of 12.
         var a = items["A1"];
@@ -71,6 +71,10 @@ public class AnalysisJobsTests : IClassFixture<AnalysisDb>
         Assert.Equal(("DOSTB", 10m, 10m, 50m), (b.DostawcaSymbol, b.Stan, b.IloscZkOtwarte, b.IloscSugerowana));
         // E5: never bought, so it stays unselected without a supplier.
         Assert.Equal((null, 5m, false), (items["E5"].DostawcaId, items["E5"].IloscSugerowana, items["E5"].Wybrany));
+        // F6: 24 sold in 90 days is exactly 8 a month; 4 months' stock 32 − stock 2 = 30.
+        var an = AnalysisDb.Options();
+        an.MiesiaceZapasu = 4;
+        Assert.Equal(30m, (await Run(an)).Items.Single(i => i.Symbol == "F6").IloscSugerowana);
     }
 
     [Fact]
