@@ -15,7 +15,8 @@ public static class AppBranding
         try
         {
             var asm = typeof(AppBranding).Assembly;
-            using var stream = asm.GetManifestResourceStream("Zamowienia.App.Assets.brand-header.png");
+            // Not disposed: GDI+ reads the image from its stream for as long as the image lives.
+            var stream = asm.GetManifestResourceStream("Zamowienia.App.Assets.brand-header.png");
             if (stream != null)
                 HeaderLogo = Image.FromStream(stream);
             using var iconStream = asm.GetManifestResourceStream("Zamowienia.App.Assets.app.ico");

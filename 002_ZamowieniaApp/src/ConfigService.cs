@@ -84,9 +84,10 @@ public static class ConfigService
             if (src is null) return;
             Merge(target, src);
         }
-        catch
+        catch (Exception ex)
         {
-            // ignore
+            // The rest of the file is skipped; install.log notes it, so the fallback is seen.
+            InstallLog.Warn($"Pominięto konfigurację {path}: {ex.Message}");
         }
     }
 
@@ -109,7 +110,7 @@ public static class ConfigService
         if (!string.IsNullOrWhiteSpace(src.Subiekt.ConnectionString))
             target.Subiekt.ConnectionString = src.Subiekt.ConnectionString;
 
-        target.Analiza = src.Analiza;
+        if (src.Analiza is not null) target.Analiza = src.Analiza;
         if (src.License is not null) target.License = src.License;
         if (src.Contact is not null)
         {

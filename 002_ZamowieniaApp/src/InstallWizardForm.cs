@@ -757,9 +757,10 @@ public sealed class InstallWizardForm : Form
     }
 
     /// <summary>
-    /// Fills the warehouse list after the operator check. Symbols saved in the config are checked
-    /// again when they match, ignoring case. Saved symbols the database no longer has are dropped
-    /// without notice, because only listed items can be checked.
+    /// Fills the warehouse list after the operator check. Symbols saved in the config, or the
+    /// user's current choice when the list was filled before (Back, then Next), are checked again
+    /// when they match, ignoring case. Symbols the database no longer has are dropped without
+    /// notice, because only listed items can be checked.
     /// </summary>
     private async Task LoadMagazynyAsync()
     {
@@ -776,7 +777,9 @@ public sealed class InstallWizardForm : Form
             IntegratedSecurity = _winAuth.Checked
         });
 
-        var selected = _options.Analiza.Magazyny
+        var filled = _magazyny.Items.Count > 0;
+        var magazynZd = filled ? _magazynZd.Text.Trim() : _options.Analiza.MagazynZd;
+        var selected = (filled ? SelectedMagazyny() : _options.Analiza.Magazyny)
             .Select(s => s.Trim())
             .Where(s => s.Length > 0)
             .ToHashSet(StringComparer.OrdinalIgnoreCase);
@@ -801,13 +804,13 @@ public sealed class InstallWizardForm : Form
 
         _magazyny.EndUpdate();
 
-        if (!string.IsNullOrWhiteSpace(_options.Analiza.MagazynZd))
+        if (!string.IsNullOrWhiteSpace(magazynZd))
         {
-            var idx = _magazynZd.FindStringExact(_options.Analiza.MagazynZd);
+            var idx = _magazynZd.FindStringExact(magazynZd);
             if (idx >= 0)
                 _magazynZd.SelectedIndex = idx;
             else
-                _magazynZd.Text = _options.Analiza.MagazynZd;
+                _magazynZd.Text = magazynZd;
         }
     }
 

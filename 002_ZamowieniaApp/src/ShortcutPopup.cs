@@ -189,8 +189,11 @@ public sealed class ShortcutPopup : Form
                 g.FillRectangle(sel, Border, y, Width - (Border * 2), RowH);
             }
             Color fore = selected ? SystemColors.HighlightText : SystemColors.MenuText;
-            // The "|" separator is drawn dimmer while the row is not hovered.
-            Color label = selected ? SystemColors.HighlightText : Color.FromArgb(160, SystemColors.MenuText);
+            // The "|" separator is drawn dimmer while the row is not hovered: 160/255 of the menu
+            // text over the menu background, mixed here because TextRenderer ignores alpha.
+            Color text = SystemColors.MenuText, back = SystemColors.Menu;
+            Color label = selected ? SystemColors.HighlightText : Color.FromArgb(
+                (text.R * 160 + back.R * 95) / 255, (text.G * 160 + back.G * 95) / 255, (text.B * 160 + back.B * 95) / 255);
 
             int x = PadX + Border;
             TextRenderer.DrawText(g, row.Shortcut, bold, new Rectangle(x, y, _shortcutCol, RowH), fore, flags);

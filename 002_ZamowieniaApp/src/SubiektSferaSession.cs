@@ -48,58 +48,67 @@ public sealed class SubiektSferaSession : IDisposable
         dynamic subiekt = created
             ?? throw new InvalidOperationException("Nie udało się utworzyć obiektu InsERT.GT.");
 
-        subiekt.Produkt = 1;
-        string? cfg = _options.SferaConfigPath?.Trim();
-        // A readable config file replaces the server, database and SQL login settings; operator
-        // settings below are applied either way.
-        if (!string.IsNullOrEmpty(cfg) && File.Exists(cfg))
+        try
         {
-            subiekt.Wczytaj(cfg);
-        }
-        else
-        {
-            subiekt.Serwer = _options.SqlServer;
-            subiekt.Baza = _options.Database;
-            if (_options.IntegratedSecurity)
+            subiekt.Produkt = 1;
+            string? cfg = _options.SferaConfigPath?.Trim();
+            // A readable config file replaces the server, database and SQL login settings; operator
+            // settings below are applied either way.
+            if (!string.IsNullOrEmpty(cfg) && File.Exists(cfg))
             {
-                subiekt.Autentykacja = 1;
-                subiekt.Uzytkownik = "";
-                // With integrated security the user and password are empty; EncryptPassword
-                // returns an empty string without creating InsERT.Dodatki.
-                subiekt.UzytkownikHaslo = EncryptPassword("");
+                subiekt.Wczytaj(cfg);
             }
             else
             {
-                subiekt.Autentykacja = 0;
-                subiekt.Uzytkownik = _options.SqlUser;
-                subiekt.UzytkownikHaslo = EncryptPassword(_options.SqlPassword);
+                subiekt.Serwer = _options.SqlServer;
+                subiekt.Baza = _options.Database;
+                if (_options.IntegratedSecurity)
+                {
+                    subiekt.Autentykacja = 1;
+                    subiekt.Uzytkownik = "";
+                    // With integrated security the user and password are empty; EncryptPassword
+                    // returns an empty string without creating InsERT.Dodatki.
+                    subiekt.UzytkownikHaslo = EncryptPassword("");
+                }
+                else
+                {
+                    subiekt.Autentykacja = 0;
+                    subiekt.Uzytkownik = _options.SqlUser;
+                    subiekt.UzytkownikHaslo = EncryptPassword(_options.SqlPassword);
+                }
+            }
+
+            if (!string.IsNullOrWhiteSpace(_options.Operator))
+                subiekt.Operator = _options.Operator.Trim();
+            // Hasło operatora — zawsze przez Szyfruj(); niezależnie od SQL (operator ≠ konto SQL).
+            if (!string.IsNullOrWhiteSpace(_options.OperatorPassword))
+                subiekt.OperatorHaslo = EncryptPassword(_options.OperatorPassword);
+
+            // Bit 2 is set only when an operator name is given.
+            int optLang = 0;
+            if (!string.IsNullOrWhiteSpace(_options.Operator))
+                optLang |= 2;
+
+            // Tryb uruchomienia: 2 przy widocznym interfejsie, 6 w tle, w pozostałych przypadkach 0.
+            int tryb = PreferVisibleUi ? 2 : _options.RunInBackground ? 6 : 0;
+            try
+            {
+                // Only a successful Uruchom stores the instance; if it throws, _subiekt stays null and
+                // the next call builds and configures a fresh InsERT.GT object.
+                _subiekt = subiekt.Uruchom(optLang, tryb);
+            }
+            catch (COMException ex)
+            {
+                throw new InvalidOperationException(
+                    $"Błąd uruchomienia Sfery (0x{ex.ErrorCode:X8}): {ex.Message}",
+                    ex);
             }
         }
-
-        if (!string.IsNullOrWhiteSpace(_options.Operator))
-            subiekt.Operator = _options.Operator.Trim();
-        // Hasło operatora — zawsze przez Szyfruj(); niezależnie od SQL (operator ≠ konto SQL).
-        if (!string.IsNullOrWhiteSpace(_options.OperatorPassword))
-            subiekt.OperatorHaslo = EncryptPassword(_options.OperatorPassword);
-
-        // Bit 2 is set only when an operator name is given.
-        int optLang = 0;
-        if (!string.IsNullOrWhiteSpace(_options.Operator))
-            optLang |= 2;
-
-        // Tryb uruchomienia: 2 przy widocznym interfejsie, 6 w tle, w pozostałych przypadkach 0.
-        int tryb = PreferVisibleUi ? 2 : _options.RunInBackground ? 6 : 0;
-        try
+        catch
         {
-            // Only a successful Uruchom stores the instance; if it throws, _subiekt stays null and
-            // the next call builds and configures a fresh InsERT.GT object.
-            _subiekt = subiekt.Uruchom(optLang, tryb);
-        }
-        catch (COMException ex)
-        {
-            throw new InvalidOperationException(
-                $"Błąd uruchomienia Sfery (0x{ex.ErrorCode:X8}): {ex.Message}",
-                ex);
+            // A failed setup or start releases the InsERT.GT object, so a retry does not leak it.
+            ComRelease.SafeRelease(created);
+            throw;
         }
 
         return _subiekt!;
