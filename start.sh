@@ -19,7 +19,7 @@ if ! (exec 3<>/dev/tcp/127.0.0.1/21) 2>/dev/null; then
     sleep 1
 fi
 
-out=002_ZamowieniaApp/bin/Debug/net48
+out=Zamowienia.App/bin/Debug/net48
 cp stubs/Sfera/bin/Debug/net48/*Sfera*.dll "$out"/
 export MONO_IOMAP=all
 exec mono "$root/$out/ZamowieniaGt.exe" "$@"
