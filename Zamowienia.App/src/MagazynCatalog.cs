@@ -23,8 +23,7 @@ public static class MagazynCatalog
     public static async Task<IReadOnlyList<MagazynInfo>> ListActiveAsync(
         SubiektOptions subiekt, CancellationToken ct = default)
     {
-        var cs = subiekt.ResolveConnectionString();
-        await using var conn = new SqlConnection(cs);
+        await using var conn = new SqlConnection(subiekt.ResolveConnectionString());
         await conn.OpenAsync(ct);
         await using var cmd = new SqlCommand(SQL, conn);
         var list = new List<MagazynInfo>();

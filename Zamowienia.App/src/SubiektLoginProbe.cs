@@ -40,8 +40,8 @@ public static class SubiektLoginProbe
             RunInBackground = true
         };
 
-        await using var session = new AsyncSferaProbe(probeOptions);
-        await session.ConnectAsync(ct);
+        await using var probe = new AsyncSferaProbe(probeOptions);
+        await probe.ConnectAsync(ct);
     }
 
     private sealed class AsyncSferaProbe : IAsyncDisposable

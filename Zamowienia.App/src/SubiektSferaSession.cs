@@ -50,7 +50,7 @@ public sealed class SubiektSferaSession : IDisposable
 
         try
         {
-            subiekt.Produkt = 1;
+            subiekt.Produkt = InsERTGtConstants.ProduktSubiekt;
             string? cfg = _options.SferaConfigPath?.Trim();
             // A readable config file replaces the server, database and SQL login settings; operator
             // settings below are applied either way.
@@ -64,7 +64,7 @@ public sealed class SubiektSferaSession : IDisposable
                 subiekt.Baza = _options.Database;
                 if (_options.IntegratedSecurity)
                 {
-                    subiekt.Autentykacja = 1;
+                    subiekt.Autentykacja = InsERTGtConstants.AutentykacjaWindows;
                     subiekt.Uzytkownik = "";
                     // With integrated security the user and password are empty; EncryptPassword
                     // returns an empty string without creating InsERT.Dodatki.
@@ -72,7 +72,7 @@ public sealed class SubiektSferaSession : IDisposable
                 }
                 else
                 {
-                    subiekt.Autentykacja = 0;
+                    subiekt.Autentykacja = InsERTGtConstants.AutentykacjaMieszana;
                     subiekt.Uzytkownik = _options.SqlUser;
                     subiekt.UzytkownikHaslo = EncryptPassword(_options.SqlPassword);
                 }
@@ -85,17 +85,19 @@ public sealed class SubiektSferaSession : IDisposable
                 subiekt.OperatorHaslo = EncryptPassword(_options.OperatorPassword);
 
             // Bit 2 is set only when an operator name is given.
-            int optLang = 0;
+            int dopasuj = InsERTGtConstants.UruchomDopasuj;
             if (!string.IsNullOrWhiteSpace(_options.Operator))
-                optLang |= 2;
+                dopasuj |= InsERTGtConstants.UruchomDopasujOperatora;
 
             // Tryb uruchomienia: 2 przy widocznym interfejsie, 6 w tle, w pozostałych przypadkach 0.
-            int tryb = PreferVisibleUi ? 2 : _options.RunInBackground ? 6 : 0;
+            int tryb = PreferVisibleUi ? InsERTGtConstants.UruchomNowy
+                : _options.RunInBackground ? InsERTGtConstants.UruchomNowy | InsERTGtConstants.UruchomWTle
+                : InsERTGtConstants.Uruchom;
             try
             {
                 // Only a successful Uruchom stores the instance; if it throws, _subiekt stays null and
                 // the next call builds and configures a fresh InsERT.GT object.
-                _subiekt = subiekt.Uruchom(optLang, tryb);
+                _subiekt = subiekt.Uruchom(dopasuj, tryb);
             }
             catch (COMException ex)
             {
@@ -119,17 +121,17 @@ public sealed class SubiektSferaSession : IDisposable
         // Empty or null input returns an empty string and skips COM entirely.
         if (string.IsNullOrEmpty(plain))
             return string.Empty;
-        dynamic o;
-        try { o = Microsoft.VisualBasic.Interaction.CreateObject("InsERT.Dodatki"); }
+        dynamic dodatki;
+        try { dodatki = Microsoft.VisualBasic.Interaction.CreateObject("InsERT.Dodatki"); }
         catch (Exception ex) { throw new InvalidOperationException("Brak COM InsERT.Dodatki.", ex); }
         try
         {
-            return (string)o.Szyfruj(plain);
+            return (string)dodatki.Szyfruj(plain);
         }
         finally
         {
             // Releases the helper object even when Szyfruj throws.
-            ComRelease.SafeRelease(o);
+            ComRelease.SafeRelease(dodatki);
         }
     }
 

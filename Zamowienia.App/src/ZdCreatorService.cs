@@ -255,7 +255,7 @@ public sealed class ZdCreatorService
         {
             // This path is reached when the manager lookup or DodajZD throws.
             dynamic d = subiekt;
-            return d.Dokumenty.Dodaj(-7);
+            return d.Dokumenty.Dodaj(InsERTGtConstants.DokumentZD);
         }
     }
 }
