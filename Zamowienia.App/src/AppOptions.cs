@@ -82,7 +82,7 @@ public sealed class AnalizaOptions
     public bool UwzglednijSezonowosc { get; set; } = false;
     /// <summary>Przesunięcie horyzontu od bieżącego miesiąca (0 = od miesiąca wykonania).</summary>
     public int WyprzedzenieMiesiecy { get; set; } = 0;
-    /// <summary>Względny udział miesiąca w horyzoncie (np. 0,08 = 8%). 0 = wyłączone.</summary>
+    /// <summary>Względny udział miesiąca w horyzoncie w procentach (np. 8 = 8%). 0 = wyłączone.</summary>
     public decimal MinUdzialHoryzontuProcent { get; set; } = 0;
     /// <summary>Opcjonalny prefiks linii „Uwagi” na zamówieniach.</summary>
     public string UwagiPrefix { get; set; } = "";
@@ -92,27 +92,27 @@ public sealed class AnalizaOptions
 
     public IReadOnlyList<int> ResolveHoryzontMiesiecy(DateTime? today = null)
     {
-        var bazaNiski = (today ?? DateTime.Today).AddMonths(Math.Max(0, WyprzedzenieMiesiecy));
+        var pierwszyMiesiac = (today ?? DateTime.Today).AddMonths(Math.Max(0, WyprzedzenieMiesiecy));
         var n = Math.Max(1, (int)Math.Ceiling(MiesiaceZapasu <= 0 ? 1m : MiesiaceZapasu));
         var lista = new List<int>(n);
         for (var i = 0; i < n; i++)
-            lista.Add(bazaNiski.AddMonths(i).Month);
+            lista.Add(pierwszyMiesiac.AddMonths(i).Month);
         return lista.Distinct().ToList();
     }
 
     /// <summary>Etykieta horyzontu w nagłówku: np. „kwi 2026” lub „kwi 2026 – cze 2026”.</summary>
     public string FormatHoryzontOpis(DateTime? today = null)
     {
-        var bazaNiski = (today ?? DateTime.Today).AddMonths(Math.Max(0, WyprzedzenieMiesiecy));
+        var pierwszyMiesiac = (today ?? DateTime.Today).AddMonths(Math.Max(0, WyprzedzenieMiesiecy));
         var n = Math.Max(1, (int)Math.Ceiling(MiesiaceZapasu <= 0 ? 1m : MiesiaceZapasu));
-        var bazaWysoki = bazaNiski.AddMonths(n - 1);
+        var ostatniMiesiac = pierwszyMiesiac.AddMonths(n - 1);
 
         static string Pl(DateTime d) =>
             d.ToString("MMM yyyy", new System.Globalization.CultureInfo("pl-PL"));
 
         if (n == 1)
-            return Pl(bazaNiski);
-        return $"{Pl(bazaNiski)} – {Pl(bazaWysoki)}";
+            return Pl(pierwszyMiesiac);
+        return $"{Pl(pierwszyMiesiac)} – {Pl(ostatniMiesiac)}";
     }
 
     /// <summary>Miesiąc pierwszej dostawy (np. „cze 2026”).</summary>

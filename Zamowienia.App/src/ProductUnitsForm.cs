@@ -42,7 +42,7 @@ public sealed class ProductUnitsForm : Form
             Size = new Size(436, 22),
             Location = new Point(12, 12)
         };
-        var podst = new Label { Text = $"Jednostka podstawowa:  {_podst}", AutoSize = true, Location = new Point(12, 44) };
+        var lblPodst = new Label { Text = $"Jednostka podstawowa:  {_podst}", AutoSize = true, Location = new Point(12, 44) };
         var lblExtra = new Label { Text = "Jednostki dodatkowe (opakowania):", AutoSize = true, Location = new Point(12, 72) };
 
         _grid = new DataGridView
@@ -118,7 +118,7 @@ public sealed class ProductUnitsForm : Form
 
         Controls.AddRange(new Control[]
         {
-            title, podst, lblExtra, _grid, lblSym, _symbol, lblFactor, _factor, add, edit, del,
+            title, lblPodst, lblExtra, _grid, lblSym, _symbol, lblFactor, _factor, add, edit, del,
             lblZak, _zakup, lblSpr, _sprzedaz, _save, cancel
         });
 

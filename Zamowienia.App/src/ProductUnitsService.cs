@@ -87,29 +87,29 @@ public static class ProductUnitsService
             string symbol = Convert.ToString(towar.Symbol)?.Trim() ?? "";
             string nazwa = Convert.ToString(towar.Nazwa)?.Trim() ?? "";
             dynamic miary = towar.Miary;
-            string m = Convert.ToString(miary.Podstawowa)?.Trim() ?? "";
+            string podst = Convert.ToString(miary.Podstawowa)?.Trim() ?? "";
             // A product with no base unit is shown with "szt." so the editor always has a base
             // row.
-            if (string.IsNullOrEmpty(m)) m = "szt.";
+            if (string.IsNullOrEmpty(podst)) podst = "szt.";
 
             var list = new List<ProductUnitRow>();
             list.Add(new ProductUnitRow
             {
-                Symbol = Convert.ToString(m)!,
-                OriginalSymbol = Convert.ToString(m),
+                Symbol = podst,
+                OriginalSymbol = podst,
                 Przelicznik = 1m,
                 IsPodstawowa = true
             });
 
-            int el = Convert.ToInt32(miary.Liczba, System.Globalization.CultureInfo.InvariantCulture);
-            for (int i = 1; i <= el; i++)
+            int liczba = Convert.ToInt32(miary.Liczba, CultureInfo.InvariantCulture);
+            for (int i = 1; i <= liczba; i++)
             {
                 dynamic x = miary.Element(i);
                 string kod = Convert.ToString(x.Kod)?.Trim() ?? "";
                 if (string.IsNullOrEmpty(kod)) continue;
                 // The base unit is listed once, as the first row, even if the collection also
                 // holds it.
-                if (string.Equals(kod, m, StringComparison.OrdinalIgnoreCase))
+                if (string.Equals(kod, podst, StringComparison.OrdinalIgnoreCase))
                     continue;
                 decimal ile = Convert.ToDecimal(x.Przelicznik, CultureInfo.InvariantCulture);
                 list.Add(new ProductUnitRow { Symbol = kod, OriginalSymbol = kod, Przelicznik = ile, IsPodstawowa = false });
@@ -122,21 +122,21 @@ public static class ProductUnitsService
                 .ThenBy(u => u.Symbol, StringComparer.OrdinalIgnoreCase)
                 .ToList();
 
-            string jednZak = ReadOptionalString(() => towar.ZakupJm, m);
+            string jednZak = ReadOptionalString(() => towar.ZakupJm, podst);
             // A role counts as using another unit when the flag is set or the stored unit differs
             // from the base one, so the UI shows it either way.
             bool zakInna = ReadOptionalBool(() => towar.ZakupJmInna) ||
-                           !string.Equals(jednZak, m, StringComparison.OrdinalIgnoreCase);
-            string jednSpr = ReadOptionalString(() => towar.SprzedazJm, m);
+                           !string.Equals(jednZak, podst, StringComparison.OrdinalIgnoreCase);
+            string jednSpr = ReadOptionalString(() => towar.SprzedazJm, podst);
             bool sprInna = ReadOptionalBool(() => towar.SprzedazJmInna) ||
-                           !string.Equals(jednSpr, m, StringComparison.OrdinalIgnoreCase);
+                           !string.Equals(jednSpr, podst, StringComparison.OrdinalIgnoreCase);
 
             return new ProductUnitsEditModel
             {
                 TwId = twId,
                 Symbol = symbol,
                 Nazwa = nazwa,
-                JednPodstawowa = m,
+                JednPodstawowa = podst,
                 JednZakupu = jednZak,
                 ZakupInnaJm = zakInna,
                 JednSprzedazy = jednSpr,
@@ -210,10 +210,10 @@ public static class ProductUnitsService
         // Records which requested units were matched to an existing element, so the second pass
         // adds or updates only the ones left over.
         var handled = new HashSet<ExtraUnit>();
-        int el = Convert.ToInt32(miary.Liczba, CultureInfo.InvariantCulture);
+        int liczba = Convert.ToInt32(miary.Liczba, CultureInfo.InvariantCulture);
         // Walks the collection from the last index down so that deleting an element does not shift
         // the indexes still to be visited.
-        for (int i = el; i >= 1; i--)
+        for (int i = liczba; i >= 1; i--)
         {
             dynamic x = miary.Element(i);
             string kod = Convert.ToString(x.Kod)?.Trim() ?? "";
@@ -231,12 +231,12 @@ public static class ProductUnitsService
             }
 
             handled.Add(match);
-            dynamic e2 = miary.Wczytaj(i);
+            dynamic existing = miary.Wczytaj(i);
             // The collection takes the factor as a double, so a decimal with more significant
             // digits than a double holds is rounded.
-            e2.Przelicznik = Convert.ToDouble(match.Przelicznik, CultureInfo.InvariantCulture);
+            existing.Przelicznik = Convert.ToDouble(match.Przelicznik, CultureInfo.InvariantCulture);
             if (!string.Equals(kod, match.Symbol, StringComparison.OrdinalIgnoreCase))
-                e2.Kod = match.Symbol;
+                existing.Kod = match.Symbol;
         }
 
         foreach (var e in extras)
@@ -252,8 +252,8 @@ public static class ProductUnitsService
             }
             else
             {
-                dynamic nm = miary.Dodaj(e.Symbol);
-                nm.Przelicznik = Convert.ToDouble(e.Przelicznik, CultureInfo.InvariantCulture);
+                dynamic added = miary.Dodaj(e.Symbol);
+                added.Przelicznik = Convert.ToDouble(e.Przelicznik, CultureInfo.InvariantCulture);
             }
         }
     }
@@ -273,7 +273,7 @@ public static class ProductUnitsService
 
     private static dynamic LoadUnitByKod(dynamic miary, string unitCode)
     {
-        int n = Convert.ToInt32(miary.Liczba, System.Globalization.CultureInfo.InvariantCulture);
+        int n = Convert.ToInt32(miary.Liczba, CultureInfo.InvariantCulture);
         for (int i = 1; i <= n; i++)
         {
             dynamic x = miary.Element(i);

@@ -5,20 +5,20 @@ namespace Zamowienia.App;
 public sealed class StockAnalysisService
 {
     private readonly SubiektOptions _subiekt;
-    private readonly AnalizaOptions _an;
+    private readonly AnalizaOptions _analiza;
 
     public StockAnalysisService(SubiektOptions subiekt, AnalizaOptions analiza)
     {
         _subiekt = subiekt;
-        _an = analiza;
+        _analiza = analiza;
     }
 
     public async Task<AnalysisResult> FindItemsToOrderAsync(IProgress<ProgressReport>? progress = null, CancellationToken ct = default)
     {
         await ReportAsync(progress, "Magazyny…", 0, 8, ct);
-        var magazyny = await ResolveMagazineIdsAsync(ct);
+        var magazyny = await ResolveMagazynIdsAsync(ct);
 
-        var stockExpr = _an.MetrykaStanu switch
+        var stockExpr = _analiza.MetrykaStanu switch
         {
             StockMetric.Stan => "ISNULL(v.Stan, 0)",
             StockMetric.StanRezerwacja => "ISNULL(v.Rezerwacja, 0)",
@@ -33,11 +33,11 @@ public sealed class StockAnalysisService
 
         // Sales and ZK are restricted by warehouse only when the option is on and an explicit list
         // was resolved. Otherwise all warehouses count.
-        var sprzMag = _an.FiltrujSprzedazPoMagazynie && magazyny != null
+        var sprzMag = _analiza.FiltrujSprzedazPoMagazynie && magazyny != null
             ? $"d.dok_MagId IN ({string.Join(",", magazyny)})"
             : "1=1";
 
-        var zkMag = _an.FiltrujSprzedazPoMagazynie && magazyny != null
+        var zkMag = _analiza.FiltrujSprzedazPoMagazynie && magazyny != null
             ? $"zk.dok_MagId IN ({string.Join(",", magazyny)})"
             : "1=1";
 
@@ -48,23 +48,23 @@ public sealed class StockAnalysisService
             : $"d2.dok_MagId IN ({string.Join(",", magazyny)})";
 
         // An empty configured list falls back to the default document type set.
-        var typySprz = _an.TypyDokumentowSprzedazy.Count > 0
-            ? string.Join(",", _an.TypyDokumentowSprzedazy)
+        var typySprz = _analiza.TypyDokumentowSprzedazy.Count > 0
+            ? string.Join(",", _analiza.TypyDokumentowSprzedazy)
             : "2,21,4,6";
 
-        var tylkoTowary = _an.TylkoTowary ? "AND t.tw_Rodzaj = 1" : "";
-        var odejmijZd = _an.OdejmijOtwarteZd;
-        var referencja = _an.DataReferencyjna?.Date ?? DateTime.Today;
-        var horyzont = _an.ResolveHoryzontMiesiecy(referencja);
+        var tylkoTowary = _analiza.TylkoTowary ? "AND t.tw_Rodzaj = 1" : "";
+        var odejmijZd = _analiza.OdejmijOtwarteZd;
+        var referencja = _analiza.DataReferencyjna?.Date ?? DateTime.Today;
+        var horyzont = _analiza.ResolveHoryzontMiesiecy(referencja);
         // Guards the per-month horizon division against an empty horizon.
         var dlugoscHoryzontu = Math.Max(1, horyzont.Count);
         var horyzontIn = string.Join(",", horyzont);
-        var horyzontOpis = _an.FormatHoryzontOpis(referencja);
+        var horyzontOpis = _analiza.FormatHoryzontOpis(referencja);
         // `MiesRom` has an empty entry at index 0, so month numbers 1–12 index it directly.
         var horyzontMies = string.Join("-", horyzont.Select(m => MiesRom[m]));
-        horyzontOpis = $"{horyzontOpis} (mies. {horyzontMies}, wyprz. {_an.WyprzedzenieMiesiecy} mies.)";
+        horyzontOpis = $"{horyzontOpis} (mies. {horyzontMies}, wyprz. {_analiza.WyprzedzenieMiesiecy} mies.)";
 
-        var dostawcaNip = _an.TylkoDostawcyZNip
+        var dostawcaNip = _analiza.TylkoDostawcyZNip
             ? """
               AND NULLIF(LTRIM(RTRIM(REPLACE(REPLACE(ISNULL(aNip.adr_NIP, ''), '-', ''), ' ', ''))), '') IS NOT NULL
               AND aNip.adr_NIP NOT LIKE '%*%'
@@ -72,10 +72,10 @@ public sealed class StockAnalysisService
               """
             : "";
 
-        var nDni = Math.Max(1, _an.DniSprzedazy);
+        var nDni = Math.Max(1, _analiza.DniSprzedazy);
         // Zero or negative stock months are treated as one month.
-        var miesiaceZapasu = _an.MiesiaceZapasu <= 0 ? 1m : _an.MiesiaceZapasu;
-        var minUdzialH = Math.Max(0m, _an.MinUdzialHoryzontuProcent);
+        var miesiaceZapasu = _analiza.MiesiaceZapasu <= 0 ? 1m : _analiza.MiesiaceZapasu;
+        var minUdzialH = Math.Max(0m, _analiza.MinUdzialHoryzontuProcent);
 
         await using var conn = new SqlConnection(_subiekt.ResolveConnectionString());
         await conn.OpenAsync(ct);
@@ -255,7 +255,7 @@ CREATE CLUSTERED INDEX CX_Kand ON #Kand (tw_Id);");
             LEFT JOIN kh__Kontrahent kh WITH (NOLOCK) ON kh.kh_Id = fz.DostawcaId
             LEFT JOIN adr__Ewid adr WITH (NOLOCK) ON adr.adr_IdObiektu = kh.kh_Id AND adr.adr_TypAdresu = 1
             WHERE 1=1
-              {(_an.WymagajDostawcy ? "AND fz.DostawcaId IS NOT NULL" : "")}
+              {(_analiza.WymagajDostawcy ? "AND fz.DostawcaId IS NOT NULL" : "")}
             ORDER BY kh.kh_Symbol, k.tw_Symbol;
             """;
 
@@ -264,7 +264,7 @@ CREATE CLUSTERED INDEX CX_Kand ON #Kand (tw_Id);");
 
         var lista = new List<TowarDoZamowienia>();
         var nRead = 0;
-        var nPctOut = 0;
+        var nPozaSezonem = 0;
         var nCritical = 0;
         while (await reader.ReadAsync(ct))
         {
@@ -309,7 +309,7 @@ CREATE CLUSTERED INDEX CX_Kand ON #Kand (tw_Id);");
                 ? Math.Round(100m * sprzHoryzont / iloscOkno, 1)
                 : 0m;
             var brakStanu = stanUzywany <= 0m;
-            if (_an.UwzglednijSezonowosc && !brakStanu)
+            if (_analiza.UwzglednijSezonowosc && !brakStanu)
             {
                 // With seasonality on, items that still have stock are dropped if their horizon
                 // share is below the minimum. When the minimum is 0, they are dropped only if the
@@ -317,11 +317,11 @@ CREATE CLUSTERED INDEX CX_Kand ON #Kand (tw_Id);");
                 // only counted as critical.
                 if (udzial < minUdzialH || (minUdzialH <= 0m && sprzHoryzont <= 0m))
                 {
-                    nPctOut++;
+                    nPozaSezonem++;
                     continue;
                 }
             }
-            else if (_an.UwzglednijSezonowosc && brakStanu)
+            else if (_analiza.UwzglednijSezonowosc && brakStanu)
             {
                 nCritical++;
             }
@@ -331,7 +331,7 @@ CREATE CLUSTERED INDEX CX_Kand ON #Kand (tw_Id);");
             var srednieMiesH = sprzHoryzont > 0m ? sprzHoryzont / dlugoscHoryzontu : 0m;
             // With seasonality, the larger of the yearly rate and the horizon rate wins, so a
             // strong season can only raise the target, never lower it.
-            var bazaH = _an.UwzglednijSezonowosc
+            var bazaH = _analiza.UwzglednijSezonowosc
                 ? Math.Max(bazaProg, srednieMiesH)
                 : bazaProg;
             var celZapasu = bazaH * miesiaceZapasu;
@@ -355,11 +355,11 @@ CREATE CLUSTERED INDEX CX_Kand ON #Kand (tw_Id);");
             // Rounding only ever raises the quantity. Pack rounding takes precedence over
             // whole-unit rounding when a pack conversion above 1 exists.
             var suggested = potrzeba;
-            if (_an.ZaokraglajDoPelnychIlosci)
+            if (_analiza.ZaokraglajDoPelnychIlosci)
                 suggested = Math.Ceiling(suggested);
-            if (_an.ZaokraglajDoOpakowania && przelicznik > 1m)
+            if (_analiza.ZaokraglajDoOpakowania && przelicznik > 1m)
                 suggested = RoundUpToPack(suggested, przelicznik);
-            else if (_an.ZaokraglajDoPelnychIlosci)
+            else if (_analiza.ZaokraglajDoPelnychIlosci)
                 suggested = Math.Ceiling(suggested);
             // Fractional results below one unit are dropped even when no rounding is enabled.
             if (suggested < 1m)
@@ -400,11 +400,11 @@ CREATE CLUSTERED INDEX CX_Kand ON #Kand (tw_Id);");
 
         // Counts items with a positive supplier id. Both read counts passed to diagnostics are the
         // same row count.
-        var z = lista.Count(i => i.DostawcaId is > 0);
-        var diag = new AnalysisDiagnostics(nRead, nRead, z);
+        var nZDostawca = lista.Count(i => i.DostawcaId is > 0);
+        var diag = new AnalysisDiagnostics(nRead, nRead, nZDostawca);
 
         await ReportAsync(progress,
-            $"Gotowe — {lista.Count} poz.{(nPctOut > 0 ? $", poza sezonem: {nPctOut}" : "")}" +
+            $"Gotowe — {lista.Count} poz.{(nPozaSezonem > 0 ? $", poza sezonem: {nPozaSezonem}" : "")}" +
             $"{(nCritical > 0 ? $", krytyczne (dostępne 0): {nCritical}" : "")}" +
             $" | zapas {miesiaceZapasu:0.#} mies. | horyzont: {horyzontOpis}",
             8, 8, ct);
@@ -462,9 +462,9 @@ CREATE CLUSTERED INDEX CX_Kand ON #Kand (tw_Id);");
     /// when symbols were given but none match an active warehouse, so a misspelt symbol never
     /// silently widens the analysis to all warehouses.
     /// </summary>
-    private async Task<List<int>?> ResolveMagazineIdsAsync(CancellationToken ct)
+    private async Task<List<int>?> ResolveMagazynIdsAsync(CancellationToken ct)
     {
-        if (_an.Magazyny == null || _an.Magazyny.Count == 0)
+        if (_analiza.Magazyny == null || _analiza.Magazyny.Count == 0)
             return null;
 
         await using var conn = new SqlConnection(_subiekt.ResolveConnectionString());
@@ -472,7 +472,7 @@ CREATE CLUSTERED INDEX CX_Kand ON #Kand (tw_Id);");
 
         await using var cmd = conn.CreateCommand();
 
-        var symbole = _an.Magazyny
+        var symbole = _analiza.Magazyny
             .Where(s => !string.IsNullOrWhiteSpace(s))
             .Select(s => s.Trim())
             .ToList();
