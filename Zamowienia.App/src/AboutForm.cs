@@ -59,8 +59,8 @@ public sealed class AboutForm : Form
         // The licence text may wrap to a second line within its 420×60 bound, so the next row
         // moves down 56.
         y += 56;
-        Link(ref y, "Strona vendor.example", "https://vendor.example/");
-        Link(ref y, "Licencje / zamówienie", AppConstants.BuildLicenseOrderUrl(
+        AddLink(ref y, "Strona vendor.example", "https://vendor.example/");
+        AddLink(ref y, "Licencje / zamówienie", AppConstants.BuildLicenseOrderUrl(
             ConfigService.Load(), license));
 
         // The fixed position puts the button's edges at 440×324, inside the 460×340 client area.
@@ -70,7 +70,7 @@ public sealed class AboutForm : Form
         AcceptButton = ok;
     }
 
-    private void Link(ref int y, string text, string url)
+    private void AddLink(ref int y, string text, string url)
     {
         var lnk = new LinkLabel { Text = text, Location = new Point(16, y), AutoSize = true };
         lnk.LinkClicked += (_, _) => OpenUrl(url);

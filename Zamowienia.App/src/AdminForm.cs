@@ -139,9 +139,9 @@ public sealed class AdminForm : Form
 
         // Seeds the list with the saved symbols before the SQL load, so the selection is visible
         // and preserved even if the database cannot be reached.
-        foreach (var db in options.Analiza.Magazyny.Where(s => !string.IsNullOrWhiteSpace(s)))
+        foreach (var symbol in options.Analiza.Magazyny.Where(s => !string.IsNullOrWhiteSpace(s)))
         {
-            var idx = _magazynyList.Items.Add(db.Trim());
+            var idx = _magazynyList.Items.Add(symbol.Trim());
             _magazynyList.SetItemChecked(idx, true);
         }
 

@@ -37,16 +37,16 @@ public static class DiagnosticsPackager
     /// <summary>Nazwa zdalnego ZIP — zawiera powód jako przyrostek.</summary>
     private static string BuildRemoteFileName(AppOptions options, string reason)
     {
-        var nip = fp(options.License.AllowedNip);
-        var db = fp(options.License.AllowedDatabase);
-        if (db == "x") db = fp(options.Subiekt.Database);
-        var machine = fp(Environment.MachineName);
+        var nip = ToFileNamePart(options.License.AllowedNip);
+        var db = ToFileNamePart(options.License.AllowedDatabase);
+        if (db == "x") db = ToFileNamePart(options.Subiekt.Database);
+        var machine = ToFileNamePart(Environment.MachineName);
         var ts = DateTime.Now.ToString("yyyyMMdd_HHmmss");
-        var r = fp(reason.Length > 24 ? reason[..24] : reason);
-        return $"ZamowieniaGt_{nip}_{db}_{machine}_{ts}_{r}.zip";
+        var reasonPart = ToFileNamePart(reason.Length > 24 ? reason[..24] : reason);
+        return $"ZamowieniaGt_{nip}_{db}_{machine}_{ts}_{reasonPart}.zip";
     }
 
-    internal static string fp(string? s)
+    internal static string ToFileNamePart(string? s)
     {
         if (string.IsNullOrWhiteSpace(s)) return "x";
         var chars = s.Trim().Select(c => char.IsLetterOrDigit(c) || c == '-' || c == '_' ? c : '_');

@@ -14,7 +14,7 @@ public sealed class HelpForm : Form
         AppUi.ApplyForm(this);
         AppBranding.ApplyToForm(this);
 
-        var text = new TextBox
+        var textBox = new TextBox
         {
             Multiline = true,
             ReadOnly = true,
@@ -24,14 +24,14 @@ public sealed class HelpForm : Form
             Size = new Size(576, 368),
             Text = string.Join("\r\n", module == HelpModule.Zaplecze ? Zaplecze : Aplikacja)
         };
-        AppUi.StyleTextBox(text);
+        AppUi.StyleTextBox(textBox);
 
         var close = new Button { Text = "Zamknij", DialogResult = DialogResult.Cancel, Width = 90, Height = 32, Location = new Point(498, 394) };
         AppUi.StyleButton(close);
         CancelButton = close;
-        Controls.AddRange(new Control[] { text, close });
+        Controls.AddRange(new Control[] { textBox, close });
         // Without this the read-only text opens fully selected.
-        Shown += (_, _) => { text.SelectionStart = 0; text.SelectionLength = 0; close.Focus(); };
+        Shown += (_, _) => { textBox.SelectionStart = 0; textBox.SelectionLength = 0; close.Focus(); };
     }
 
     // One entry per paragraph; the text box wraps long lines itself.

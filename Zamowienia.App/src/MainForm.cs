@@ -274,8 +274,8 @@ public sealed class MainForm : Form
         var miPomoc = new ToolStripMenuItem("&Pomoc");
         var miApp = new ToolStripMenuItem("Pomoc &aplikacji\tF1");
         miApp.Click += (_, _) => ShowHelp(HelpModule.Aplikacja);
-        var miZw = new ToolStripMenuItem("Pomoc &zaplecza");
-        miZw.Click += (_, _) => ShowHelp(HelpModule.Zaplecze);
+        var miZaplecze = new ToolStripMenuItem("Pomoc &zaplecza");
+        miZaplecze.Click += (_, _) => ShowHelp(HelpModule.Zaplecze);
         var miOProg = new ToolStripMenuItem("&O programie…");
         miOProg.Click += (_, _) =>
         {
@@ -301,7 +301,7 @@ public sealed class MainForm : Form
         miLic.Click += (_, _) => AppConstants.OpenLicenseOrder(_options, _license);
         miPomoc.DropDownItems.AddRange(new ToolStripItem[]
         {
-            miApp, miZw, new ToolStripSeparator(), miLic, miOProg, miSite
+            miApp, miZaplecze, new ToolStripSeparator(), miLic, miOProg, miSite
         });
         menu.Items.Add(miPomoc);
         MainMenuStrip = menu;
@@ -548,8 +548,8 @@ public sealed class MainForm : Form
     {
         if (_grid.CurrentRow?.Tag is TowarDoZamowienia item)
             return item;
-        if (_grid.SelectedRows.Count > 0 && _grid.SelectedRows[0].Tag is TowarDoZamowienia row)
-            return row;
+        if (_grid.SelectedRows.Count > 0 && _grid.SelectedRows[0].Tag is TowarDoZamowienia selectedItem)
+            return selectedItem;
         return null;
     }
 

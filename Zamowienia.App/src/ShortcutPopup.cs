@@ -192,13 +192,13 @@ public sealed class ShortcutPopup : Form
             // The "|" separator is drawn dimmer while the row is not hovered: 160/255 of the menu
             // text over the menu background, mixed here because TextRenderer ignores alpha.
             Color text = SystemColors.MenuText, back = SystemColors.Menu;
-            Color label = selected ? SystemColors.HighlightText : Color.FromArgb(
+            Color pipeColor = selected ? SystemColors.HighlightText : Color.FromArgb(
                 (text.R * 160 + back.R * 95) / 255, (text.G * 160 + back.G * 95) / 255, (text.B * 160 + back.B * 95) / 255);
 
             int x = PadX + Border;
             TextRenderer.DrawText(g, row.Shortcut, bold, new Rectangle(x, y, _shortcutCol, RowH), fore, flags);
             x += _shortcutCol + Gap;
-            TextRenderer.DrawText(g, "|", Font, new Rectangle(x, y, _pipeW, RowH), label, flags);
+            TextRenderer.DrawText(g, "|", Font, new Rectangle(x, y, _pipeW, RowH), pipeColor, flags);
             x += _pipeW + Gap;
             TextRenderer.DrawText(g, row.Label, Font, new Rectangle(x, y, _labelCol, RowH), fore, flags);
         }
